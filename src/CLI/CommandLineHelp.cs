@@ -29,8 +29,6 @@ namespace TiaTool.CLI
             System.Console.WriteLine("  --source <path>      Path to a folder containing external source files or to a single file");
             System.Console.WriteLine("                       The application will process these files and add them to the PLC.");
             System.Console.WriteLine();
-            // -h and -? are given without a "--" prefix. Check whether the parser handles these
-            // forms before changing this text.
             System.Console.WriteLine("  --help, -h, -?       Display this help information");
             System.Console.WriteLine();
             System.Console.WriteLine("Examples:");

@@ -87,6 +87,10 @@ namespace TiaTool.CLI
                         flags[flagName] = string.Empty;
                     }
                 }
+                else if (currentArg is "-h" or "-?")
+                {
+                    flags[currentArg.Substring(1)] = string.Empty;
+                }
                 else if (i == 0 && IsValidTiaProjectFile(currentArg))
                 {
                     // Special case: if the first argument is a file path and it's a valid TIA project file
