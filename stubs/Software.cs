@@ -183,7 +183,7 @@ namespace Siemens.Engineering.SW.ExternalSources
             {
                 throw new EngineeringException($"The file '{path}' can't be read: {ex.Message}");
             }
-            PlcExternalSource source = new(name, text, this, _plcSoftware);
+            PlcExternalSource source = new(name, text, Path.GetExtension(path).ToLower() == ".awl", this, _plcSoftware);
             Items.Add(source);
             return source;
         }
@@ -193,15 +193,18 @@ namespace Siemens.Engineering.SW.ExternalSources
     {
         private static readonly Regex BlockStart = new(
             @"^[ \t]*(TYPE|FUNCTION_BLOCK|FUNCTION|ORGANIZATION_BLOCK|DATA_BLOCK)[ \t]+""([^""]+)""", RegexOptions.Multiline);
+        private static readonly Regex Network = new(@"^[ \t]*NETWORK[ \t]*\r?$", RegexOptions.Multiline);
 
         private readonly string _text;
+        private readonly bool _statementList;
         private readonly PlcExternalSourceComposition _owner;
         private readonly PlcSoftware _plcSoftware;
 
-        internal PlcExternalSource(string name, string text, PlcExternalSourceComposition owner, PlcSoftware plcSoftware)
+        internal PlcExternalSource(string name, string text, bool statementList, PlcExternalSourceComposition owner, PlcSoftware plcSoftware)
         {
             Name = name;
             _text = text;
+            _statementList = statementList;
             _owner = owner;
             _plcSoftware = plcSoftware;
         }
@@ -209,7 +212,8 @@ namespace Siemens.Engineering.SW.ExternalSources
         public string Name { get; }
 
         /// <summary>
-        /// The blocks generated before one that has no end keyword are kept.
+        /// The blocks generated before one that has no end keyword, or that has statement list
+        /// networks in a source not made from an .awl file, are kept.
         /// </summary>
         public void GenerateBlocksFromSource(GenerateBlockOption option)
         {
@@ -226,6 +230,10 @@ namespace Siemens.Engineering.SW.ExternalSources
                 }
                 position = end.Index + end.Length;
                 string text = _text.Substring(start.Index, position - start.Index);
+                if (!_statementList && Network.IsMatch(text))
+                {
+                    throw new EngineeringException($"Block \"{name}\" in external source '{Name}' is statement list, which only an .awl source holds.");
+                }
                 _plcSoftware.Put(keyword is "TYPE" or "DATA_BLOCK"
                     ? new PlcBlock(keyword, name, text)
                     : new CodeBlock(keyword, name, text, _plcSoftware));

@@ -86,12 +86,14 @@ namespace TiaTool.Tests
             Write("src/a.instance.db", InstanceDb);
             Write("src/sub/b.scl", Fb);
             Write("src/c.udt", Udt);
+            Write("src/d.awl", "FUNCTION \"FC_Stl\" : Void\nBEGIN\nNETWORK\n      NOP 0;\nEND_FUNCTION\n");
             string output = Run(project, Path.Combine(_dir, "src"));
             int udt = output.IndexOf("Added combined UDT file as 'Combined_UDT'.");
             int blocks = output.IndexOf("Added combined Blocks file as 'Combined_Blocks'.");
             int instanceDb = output.IndexOf("Added combined InstanceDB file as 'Combined_InstanceDB'.");
             Assert.True(udt >= 0 && udt < blocks && blocks < instanceDb, output);
             Assert.Contains("Generated blocks from combined InstanceDB file.", output);
+            Assert.Contains("Generated blocks from combined AWL file.", output);
             Assert.Contains("Project compiled with result: Success", output);
             Assert.Contains("Closing project...", output);
             string combinedFile = Regex.Match(output, "Created combined UDT file at '(.*)'").Groups[1].Value;

@@ -22,10 +22,11 @@ namespace TiaTool.Services
         {
             UDT,        // User Defined Types
             /// <summary>
-            /// Everything that is neither a UDT nor an instance DB goes here, including .db, .scl
-            /// and .awl files.
+            /// Everything that is neither a UDT, an instance DB nor an .awl file goes here,
+            /// including .db and .scl files.
             /// </summary>
             Blocks,     // Data Blocks, Functions, Function Blocks
+            AWL,        // Statement list blocks, which need a source of their own
             InstanceDB  // Special type of Data Blocks for instances
         }
 
@@ -72,19 +73,20 @@ namespace TiaTool.Services
                 { 
                     FileType.UDT, 
                     FileType.Blocks, 
+                    FileType.AWL, 
                     FileType.InstanceDB 
                 };
                 
-                // Types are processed UDT, then Blocks, then InstanceDB, so types exist before the
-                // blocks that use them, and blocks exist before their instance DBs.
+                // Types are processed UDT, then Blocks and AWL, then InstanceDB, so types exist
+                // before the blocks that use them, and blocks exist before their instance DBs.
                 foreach (var fileType in processingOrder)
                 {
                     if (categorizedFiles.ContainsKey(fileType) && categorizedFiles[fileType].Count > 0)
                     {
-                        // Every combined file gets the .scl extension, whatever the source
-                        // extensions were; .db, .udt and .awl content is all merged into one .scl
-                        // file.
-                        string combinedFilePath = Path.Combine(tempDirectory, $"Combined_{fileType}.scl");
+                        // The combined AWL file gets the .awl extension and every other one .scl,
+                        // whatever the source extensions were; .db and .udt content is merged
+                        // into .scl files.
+                        string combinedFilePath = Path.Combine(tempDirectory, $"Combined_{fileType}{(fileType == FileType.AWL ? ".awl" : ".scl")}");
                         CombineExternalSourceFiles(categorizedFiles[fileType], combinedFilePath, fileType);
                         combinedFilePaths[fileType] = combinedFilePath;
                     }
@@ -202,6 +204,7 @@ namespace TiaTool.Services
             {
                 [FileType.UDT] = new List<string>(),
                 [FileType.Blocks] = new List<string>(),
+                [FileType.AWL] = new List<string>(),
                 [FileType.InstanceDB] = new List<string>()
             };
             
@@ -220,6 +223,12 @@ namespace TiaTool.Services
                 else if (extension == ".udt" || fileName.EndsWith(".udt", StringComparison.OrdinalIgnoreCase))
                 {
                     result[FileType.UDT].Add(filePath);
+                }
+                // Statement list blocks (extension .awl)
+                else if (extension == ".awl")
+                {
+                    result[FileType.AWL].Add(filePath);
+                    Logger.Info($"Categorized '{fileName}' as a statement list block.");
                 }
                 // Everything else is considered a block (DB, FC, FB)
                 else
@@ -282,8 +291,8 @@ namespace TiaTool.Services
                     
                     // Add file delimiter
                     writer.WriteLine();
-                    // The delimiters are // line comments, so they stay in the SCL source as plain
-                    // comments.
+                    // The delimiters are // line comments, so they stay in the SCL or AWL source as
+                    // plain comments.
                     writer.WriteLine($"// ===== Begin File: {fileName} =====");
                     writer.WriteLine();
                     

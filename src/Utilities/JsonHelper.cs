@@ -48,10 +48,11 @@ namespace TiaTool.Utilities
                 }
                 else
                 {
-                    // Complex message with nested details
+                    // Complex message with nested details; a message without a path keeps its
+                    // children under an empty key
                     Dictionary<string, object> data = new()
                     {
-                        { message.Path.ToString(), 
+                        { message.Path?.ToString() ?? string.Empty, 
                           message.Description.ToString().Length > 0 
                               ? message.Description.ToString() 
                               : message.State.ToString() },
