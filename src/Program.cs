@@ -41,7 +41,7 @@ namespace TiaTool
                 // project and portal are released even when an operation throws.
                 try
                 {
-                    // Step 1: Open TIA Portal and get the project
+                    // Open TIA Portal and get the project
                     if (!string.IsNullOrEmpty(options.TiaProjectPath))
                     {
                         // Open the project specified by path
