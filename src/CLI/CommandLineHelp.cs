@@ -13,7 +13,7 @@ namespace TiaTool.CLI
         public static void DisplayHelp()
         {
             // Prints only to the console; help is never written to the log file.
-            System.Console.WriteLine(AppConfig.AppVersion ?? "");
+            System.Console.WriteLine(AppConfig.AppVersion);
             System.Console.WriteLine("TIA Openness Tool - A utility for working with TIA Portal projects and external source files");
             System.Console.WriteLine();
             System.Console.WriteLine("Usage:");

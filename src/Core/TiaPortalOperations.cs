@@ -44,7 +44,7 @@ namespace TiaTool.Core
             }
 
             Logger.Info($"Project path provided: {projectPath}");
-            Logger.Info($"Starting TIA Portal in the background...");
+            Logger.Info("Starting TIA Portal in the background...");
 
             // Start TIA Portal without UI
             _tiaPortal = new TiaPortal(TiaPortalMode.WithoutUserInterface);

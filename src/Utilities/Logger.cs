@@ -54,7 +54,7 @@ namespace TiaTool.Utilities
         public static void Error(string message)
         {
             Log("ERROR", message);
-            Console.WriteLine($"{message}");
+            Console.WriteLine(message);
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace TiaTool.Utilities
         public static void Warning(string message)
         {
             Log("WARNING", message);
-            Console.WriteLine($"{message}");
+            Console.WriteLine(message);
         }
 
         /// <summary>
